@@ -327,9 +327,9 @@ namespace OOXML2Txt
                 }
             }
 
-            // The exit code is set only for a truly empty result; whitespace-only text still
-            // returns an empty string below but leaves the exit code unchanged.
-            if (retString.Length == 0)
+            // Whitespace-only text counts as no text: an empty string is returned and the exit
+            // code says so.
+            if (retString.IsEmptyOrWhiteSpace())
             {
                 Environment.ExitCode = (int)ExitCode.NoTextFound;
             }
@@ -595,11 +595,12 @@ namespace OOXML2Txt
 
                             case "t":
                                 // Trailing whitespace is trimmed, then one space is restored when
-                                // xml:space is preserve, so "a  " becomes "a ".
+                                // xml:space is preserve and the text ended in whitespace, so "a  "
+                                // becomes "a " and " b" stays " b".
                                 sb.Append(cnode.InnerText.TrimEnd());
 
                                 var xmlSpace = ((XmlElement)cnode).GetAttribute("xml:space");
-                                if (!string.IsNullOrEmpty(xmlSpace) && xmlSpace == "preserve")
+                                if (!string.IsNullOrEmpty(xmlSpace) && xmlSpace == "preserve" && cnode.InnerText.Length > cnode.InnerText.TrimEnd().Length)
                                 {
                                     sb.Append(' ');
                                 }

@@ -9,6 +9,9 @@ namespace OOXML2Txt
     {
         private static void Main(string[] args)
         {
+            // ExcelDataReader needs the code-page encodings, such as 1252, that .NET leaves out.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
             try
             {
                 string arch = "Win32";
@@ -107,16 +110,23 @@ namespace OOXML2Txt
                 {
                     File.WriteAllText(fileOut, extractor.ExtractText(), Encoding.UTF8);
                     Console.WriteLine("Successfully extracted text to " + fileOut);
-                    Environment.ExitCode = (int)OOXML2Txt.ExitCode.Success;
+                    // ExtractText sets NoTextFound for an empty result; that code stays.
+                    if (Environment.ExitCode != (int)OOXML2Txt.ExitCode.NoTextFound)
+                    {
+                        Environment.ExitCode = (int)OOXML2Txt.ExitCode.Success;
+                    }
                 }
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
 
-                // This overwrites any more specific code set before a throw, such as NoInputFile
-                // or UnsupportedFormat, so failures always end with code 5.
-                Environment.ExitCode = (int)OOXML2Txt.ExitCode.Exception;
+                // A more specific code set before the throw, such as BadCommandLine or
+                // UnsupportedFormat, stays; any other failure ends with Exception.
+                if (Environment.ExitCode == (int)OOXML2Txt.ExitCode.Success)
+                {
+                    Environment.ExitCode = (int)OOXML2Txt.ExitCode.Exception;
+                }
             }
         }
     }

@@ -533,7 +533,7 @@ namespace OOXML2Txt.Extractors
             // 2. Extract Text
             var sb = new StringBuilder();
             // Standard Textbox path
-            var txContent = drawing.Descendants<TextBoxContent>().FirstOrDefault();
+            OpenXmlElement txContent = drawing.Descendants<TextBoxContent>().FirstOrDefault();
             // DrawingML text body path
             if (txContent == null)
                 txContent = drawing.Descendants().FirstOrDefault(e => e.LocalName == "txBody");

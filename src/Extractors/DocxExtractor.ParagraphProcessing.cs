@@ -313,8 +313,8 @@ namespace OOXML2Txt.Extractors
                 else if (child is Drawing drawing) { segments.Add(Tuple.Create(ProcessGraphicFrame(drawing, mainPart, args, state), new RunPropertiesEx(child.GetType()))); }
                 else if (child is AlternateContent altContent)
                 {
-                    var drawing = altContent.Descendants<Drawing>().FirstOrDefault();
-                    if (drawing != null) { segments.Add(Tuple.Create(ProcessGraphicFrame(drawing, mainPart, args, state), new RunPropertiesEx(child.GetType()))); }
+                    var altDrawing = altContent.Descendants<Drawing>().FirstOrDefault();
+                    if (altDrawing != null) { segments.Add(Tuple.Create(ProcessGraphicFrame(altDrawing, mainPart, args, state), new RunPropertiesEx(child.GetType()))); }
                 }
                 else if (child is Picture pict) { segments.Add(Tuple.Create(ProcessVmlPicture(pict, mainPart, null, args, state), new RunPropertiesEx(child.GetType()))); }
                 else if (child is EmbeddedObject embeddedObject) { segments.Add(Tuple.Create(ProcessEmbeddedObject(embeddedObject, mainPart, args, state), new RunPropertiesEx(child.GetType()))); }
@@ -426,9 +426,9 @@ namespace OOXML2Txt.Extractors
             }
 
             string label = GenerateListLabel(levelText, format, numberingId, levelId, args);
-            // Numbered labels pad to 4 characters so text lines up: "1." becomes "1.  ". Bullets
-            // get a single trailing space.
-            string label_ = format.ToLower() == "bullet" ? label + " " : label.PadRight(4);
+            // Numbered labels pad to 4 characters so text lines up: "1." becomes "1.  ", and a
+            // longer label such as "iii." keeps one space. Bullets get a single trailing space.
+            string label_ = format.ToLower() == "bullet" ? label + " " : (label + " ").PadRight(ListLabelPadding);
             if (string.IsNullOrEmpty(label))
             {
                 label_ = "";
