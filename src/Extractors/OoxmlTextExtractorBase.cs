@@ -436,8 +436,8 @@ namespace OOXML2Txt.Extractors
             if (uri.EndsWith("/chart", StringComparison.OrdinalIgnoreCase) || uri.EndsWith("/chartex", StringComparison.OrdinalIgnoreCase)) { return "Chart"; }
             if (uri.EndsWith("/model3d", StringComparison.OrdinalIgnoreCase)) { return "3D Model"; }
             if (uri.EndsWith("/picture", StringComparison.OrdinalIgnoreCase)) { return "Picture"; }
-            if (uri.IndexOf("ink", StringComparison.OrdinalIgnoreCase) >= 0) { return "Ink Drawing"; }
-            if (uri.IndexOf("canvas", StringComparison.OrdinalIgnoreCase) >= 0) { return "Canvas"; }
+            if (uri.EndsWith("ink", StringComparison.OrdinalIgnoreCase)) { return "Ink Drawing"; }
+            if (uri.EndsWith("canvas", StringComparison.OrdinalIgnoreCase)) { return "Canvas"; }
             return null;
         }
 

@@ -97,10 +97,8 @@ namespace OOXML2Txt.Tests
                 var footer = main.AddNewPart<FooterPart>();
                 footer.Footer = new Footer(new Paragraph(TextRun("Prepared by Finance")));
                 var link = main.AddHyperlinkRelationship(new Uri("https://example.com/"), true);
-                var image = main.AddImagePart(ImagePartType.Png);
-                using (var stream = new MemoryStream(Png)) { image.FeedData(stream); }
-
-                var picture = InlineDrawing("Sales chart", PictureGraphic(main.GetIdOfPart(image)));
+                AddPng(main, "rIdImage");
+                var picture = InlineDrawing("Sales chart", PictureGraphic("rIdImage"));
 
                 main.Document = new Document(new Body(
                     new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Heading1" }), TextRun("Sales Overview")),
@@ -217,7 +215,7 @@ namespace OOXML2Txt.Tests
             return path;
         }
 
-        private static P.Shape TextShape(uint id, P.PlaceholderValues placeholder, params string[] paragraphs)
+        public static P.Shape TextShape(uint id, P.PlaceholderValues placeholder, params string[] paragraphs)
         {
             return new P.Shape(
                 new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = id, Name = "Shape " + id }, new P.NonVisualShapeDrawingProperties(),
@@ -237,11 +235,62 @@ namespace OOXML2Txt.Tests
             }.Concat(shapes));
         }
 
-        private static A.TableRow TableRow(params string[] cells)
+        public static A.TableCell DrawingCell(string text, A.ParagraphProperties properties = null)
         {
-            return new A.TableRow(cells.Select(c => new A.TableCell(
-                new A.TextBody(new A.BodyProperties(), new A.ListStyle(), new A.Paragraph(new A.Run(new A.Text(c)))),
-                new A.TableCellProperties()))) { Height = 370840 };
+            return new A.TableCell(
+                new A.TextBody(new A.BodyProperties(), new A.ListStyle(), new A.Paragraph(properties, new A.Run(new A.Text(text)))),
+                new A.TableCellProperties());
+        }
+
+        /// <summary>
+        /// A graphic frame holding a table with the rows; firstRow marks the first as the header.
+        /// </summary>
+        public static P.GraphicFrame TableFrame(uint id, bool firstRow, params A.TableRow[] rows)
+        {
+            int columns = rows[0].Elements<A.TableCell>().Count();
+            var table = new A.Table(new[] { (OpenXmlElement)new A.TableProperties { FirstRow = firstRow },
+                new A.TableGrid(Enumerable.Range(0, columns).Select(c => new A.GridColumn { Width = 3048000 })) }.Concat(rows));
+            return new P.GraphicFrame(
+                new P.NonVisualGraphicFrameProperties(new P.NonVisualDrawingProperties { Id = id, Name = "Table " + id },
+                    new P.NonVisualGraphicFrameDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                new P.Transform(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = 6096000, Cy = 741680 }),
+                new A.Graphic(new A.GraphicData(table) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/table" }));
+        }
+
+        /// <summary>
+        /// Adds a slide with the shapes after the presentation's other slides.
+        /// </summary>
+        public static SlidePart AddSlide(PresentationPart presentationPart, uint slideId, params OpenXmlElement[] shapes)
+        {
+            var slidePart = presentationPart.AddNewPart<SlidePart>();
+            slidePart.Slide = new P.Slide(new P.CommonSlideData(ShapeTree(shapes)));
+            presentationPart.Presentation.SlideIdList.Append(new P.SlideId { Id = slideId, RelationshipId = presentationPart.GetIdOfPart(slidePart) });
+            return slidePart;
+        }
+
+        /// <summary>
+        /// A presentation whose slides addSlides adds.
+        /// </summary>
+        public static string CreatePptx(string name, Action<PresentationPart> addSlides)
+        {
+            var path = Path.Combine(Folder, name);
+            using (var doc = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+            {
+                var presentationPart = doc.AddPresentationPart();
+                presentationPart.Presentation = new P.Presentation(new P.SlideIdList(),
+                    new P.SlideSize { Cx = 9144000, Cy = 6858000 }, new P.NotesSize { Cx = 6858000, Cy = 9144000 });
+                addSlides(presentationPart);
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Adds the 1x1 PNG image to the part under the relationship id.
+        /// </summary>
+        public static void AddPng(OpenXmlPartContainer parent, string id)
+        {
+            var image = parent is MainDocumentPart main ? main.AddImagePart(ImagePartType.Png, id) : ((SlidePart)parent).AddImagePart(ImagePartType.Png, id);
+            using (var stream = new MemoryStream(Png)) { image.FeedData(stream); }
         }
 
         /// <summary>
@@ -250,40 +299,21 @@ namespace OOXML2Txt.Tests
         /// </summary>
         public static string CreateDeckPptx(string name = "deck.pptx")
         {
-            var path = Path.Combine(Folder, name);
             // Built once a run: the program leaves its input file open.
-            if (File.Exists(path)) { return path; }
-            using (var doc = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+            if (File.Exists(Path.Combine(Folder, name))) { return Path.Combine(Folder, name); }
+            return CreatePptx(name, presentationPart =>
             {
-                var presentationPart = doc.AddPresentationPart();
-                presentationPart.Presentation = new P.Presentation(new P.SlideIdList(),
-                    new P.SlideSize { Cx = 9144000, Cy = 6858000 }, new P.NotesSize { Cx = 6858000, Cy = 9144000 });
-
-                var first = presentationPart.AddNewPart<SlidePart>();
-                first.Slide = new P.Slide(new P.CommonSlideData(ShapeTree(
+                var first = AddSlide(presentationPart, 256,
                     TextShape(2, P.PlaceholderValues.Title, "Welcome"),
-                    TextShape(3, P.PlaceholderValues.Body, "First point", "Second point"))));
+                    TextShape(3, P.PlaceholderValues.Body, "First point", "Second point"));
                 first.AddNewPart<NotesSlidePart>().NotesSlide = new P.NotesSlide(new P.CommonSlideData(ShapeTree(
                     TextShape(2, P.PlaceholderValues.Body, "Remember to thank the team"))));
-
-                var table = new A.Table(new A.TableProperties { FirstRow = true },
-                    new A.TableGrid(new A.GridColumn { Width = 3048000 }, new A.GridColumn { Width = 3048000 }),
-                    TableRow("Quarter", "Revenue"),
-                    TableRow("Q1", "4.2M"));
-                var second = presentationPart.AddNewPart<SlidePart>();
-                second.Slide = new P.Slide(new P.CommonSlideData(ShapeTree(
+                AddSlide(presentationPart, 257,
                     TextShape(2, P.PlaceholderValues.Title, "Results"),
-                    new P.GraphicFrame(
-                        new P.NonVisualGraphicFrameProperties(new P.NonVisualDrawingProperties { Id = 3, Name = "Table 3" },
-                            new P.NonVisualGraphicFrameDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
-                        new P.Transform(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = 6096000, Cy = 741680 }),
-                        new A.Graphic(new A.GraphicData(table) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/table" })))));
-
-                presentationPart.Presentation.SlideIdList.Append(
-                    new P.SlideId { Id = 256, RelationshipId = presentationPart.GetIdOfPart(first) },
-                    new P.SlideId { Id = 257, RelationshipId = presentationPart.GetIdOfPart(second) });
-            }
-            return path;
+                    TableFrame(3, true,
+                        new A.TableRow(DrawingCell("Quarter"), DrawingCell("Revenue")) { Height = 370840 },
+                        new A.TableRow(DrawingCell("Q1"), DrawingCell("4.2M")) { Height = 370840 }));
+            });
         }
     }
 }
