@@ -347,7 +347,7 @@ namespace OOXML2Txt.Extractors
         protected static bool IsObjectHidden(OpenXmlElement element)
         {
             if (element == null) { return false; }
-            var selfAndDescendants = new[] { element }.Concat(element.Descendants()).ToList();
+            var selfAndDescendants = new[] { element }.Concat(element.Descendants());
 
             var nonVisualProps = selfAndDescendants.FirstOrDefault(e => e.LocalName == "docPr" || e.LocalName == "cNvPr");
             var hidden = GetAttributeValue(nonVisualProps, "hidden");
