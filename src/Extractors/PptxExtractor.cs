@@ -86,8 +86,7 @@ namespace OOXML2Txt.Extractors
                     case Shape shape:
                         foreach (var paragraph in shape.TextBody?.Elements<A.Paragraph>() ?? Enumerable.Empty<A.Paragraph>())
                         {
-                            var text = ExtractParagraphText(paragraph);
-                            if (!string.IsNullOrWhiteSpace(text)) { output.AppendWrappedLines(text); }
+                            AppendText(output, ExtractParagraphText(paragraph));
                         }
                         break;
                     case GroupShape group:
@@ -97,7 +96,7 @@ namespace OOXML2Txt.Extractors
                         ProcessGraphicFrame(frame, slidePart, output, state);
                         break;
                     case Picture picture:
-                        AppendObjectText(output, ProcessImageCommon(picture, "Picture", "Image", ref state.ImageCounter,
+                        AppendText(output, ProcessImageCommon(picture, "Picture", "Image", ref state.ImageCounter,
                             state.AllDetails, state.DetailKeysInOrder, slidePart, id => TryGetPartById<OpenXmlPart>(slidePart, id)));
                         break;
                 }
@@ -129,21 +128,24 @@ namespace OOXML2Txt.Extractors
             {
                 case "Chart":
                     var chartId = GetAttributeValue(frame.Descendants().FirstOrDefault(e => e.LocalName == "chart"), "id");
-                    AppendObjectText(output, ProcessChartCommon(frame, ref state.ChartCounter,
+                    AppendText(output, ProcessChartCommon(frame, ref state.ChartCounter,
                         state.AllDetails, state.DetailKeysInOrder, getPartById(chartId)));
                     break;
                 case "SmartArt":
-                    AppendObjectText(output, ProcessSmartArtCommon(frame, slidePart, getPartById, "SmartArt", ref state.SmartArtCounter,
+                    AppendText(output, ProcessSmartArtCommon(frame, slidePart, getPartById, "SmartArt", ref state.SmartArtCounter,
                         state.AllDetails, state.DetailKeysInOrder));
                     break;
                 default:
-                    AppendObjectText(output, ProcessImageCommon(frame, objectType ?? "Graphic Frame", "Image", ref state.ImageCounter,
+                    AppendText(output, ProcessImageCommon(frame, objectType ?? "Graphic Frame", "Image", ref state.ImageCounter,
                         state.AllDetails, state.DetailKeysInOrder, slidePart, getPartById));
                     break;
             }
         }
 
-        private static void AppendObjectText(StringBuilder output, string text)
+        /// <summary>
+        /// Appends text that is not blank, wrapped at the wrap length.
+        /// </summary>
+        private static void AppendText(StringBuilder output, string text)
         {
             if (!string.IsNullOrWhiteSpace(text)) { output.AppendWrappedLines(text); }
         }
