@@ -78,15 +78,15 @@ namespace OOXML2Txt
         }
 
         /// <summary>
-        /// Quotes the string if it contains a comma or double quote.
+        /// Quotes the string if it contains a comma, double quote or line break.
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
         public static string QuoteIfNeeded(this string value)
         {
             // Follows the comma-separated convention of doubling inner quotes, e.g. say "hi"
-            // becomes "say ""hi""". Line breaks alone do not trigger quoting.
-            if (value.Contains(',') || value.Contains('"'))
+            // becomes "say ""hi""".
+            if (value.Contains(',') || value.Contains('"') || value.Contains('\r') || value.Contains('\n'))
             {
                 return '"' + value.Replace("\"", "\"\"") + '"';
             }

@@ -233,7 +233,7 @@ namespace OOXML2Txt.Extractors
             var minWidths = widths.Select(w => Math.Min(w, MinColumnWidth)).ToArray();
             foreach (var cell in rows.SelectMany(r => r).Where(c => c.KeepLines && c.Span == 1))
             {
-                minWidths[cell.Column] = widths[cell.Column];
+                minWidths[cell.Column] = Math.Max(minWidths[cell.Column], GetLongestLine(cell.Lines));
             }
 
             // Each cell adds a space on both sides and a "|" after it; the row starts with "|".
@@ -519,14 +519,14 @@ namespace OOXML2Txt.Extractors
         }
 
         /// <summary>
-        /// The text of a chart title or series name: its rich text runs, else its cached string
-        /// values.
+        /// The text of a chart title or series name: its rich text paragraphs joined with a space,
+        /// else its cached string values.
         /// </summary>
         private static string GetChartText(OpenXmlElement element)
         {
             if (element == null) { return null; }
-            var runs = element.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(t => t.Text).ToList();
-            var text = runs.Any() ? string.Concat(runs) : string.Concat(element.Descendants().Where(e => e.LocalName == "v").Select(v => v.InnerText));
+            var paragraphs = GetParagraphTexts(element);
+            var text = paragraphs.Any() ? string.Join(" ", paragraphs) : string.Concat(element.Descendants().Where(e => e.LocalName == "v").Select(v => v.InnerText));
             return text.Trim();
         }
 

@@ -97,7 +97,8 @@ namespace OOXML2Txt.Tests
                     new TableRow(Cell("Spans two columns", new TableCellProperties(new GridSpan { Val = 2 })), Cell("9")),
                     new TableRow(Cell("Group", new TableCellProperties(new VerticalMerge { Val = MergedCellValues.Restart })), Cell("first"), Cell("1")),
                     new TableRow(Cell("Hidden", new TableCellProperties(new VerticalMerge())), Cell("second"),
-                        new TableCell(new Table(new TableRow(Cell("in"), Cell("ner"))), new Paragraph()))),
+                        new TableCell(new Table(new TableRow(Cell("in"), Cell("ner"))), new Paragraph())),
+                    new TableRow(Cell("Kit"), new TableCell(new Table(new TableRow(Cell("a"), Cell("b"))), new Paragraph()), Cell("2"))),
                 new Table(
                     new TableRow(new TableRowProperties(new ConditionalFormatStyle { FirstRow = true }), Cell("A"), Cell("B")),
                     new TableRow(Cell("1"), Cell("2"))));
@@ -117,7 +118,8 @@ namespace OOXML2Txt.Tests
                 "|        | build       |               |",
                 "| Spans two columns    | 9             |",
                 "| Group  | first       | 1             |",
-                "|        | second      |  | in | ner | |", "",
+                "|        | second      |  | in | ner | |",
+                "| Kit    |  | a | b |  | 2             |", "",
                 "| A | B |",
                 "|---|---|",
                 "| 1 | 2 |", ""), text);
@@ -162,7 +164,7 @@ namespace OOXML2Txt.Tests
             {
                 var chartId = AddXmlPart<ChartPart>(main,
                     "<c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><c:chart>" +
-                    "<c:title><c:tx><c:rich><a:bodyPr/><a:p><a:r><a:t>Revenue by Region</a:t></a:r></a:p></c:rich></c:tx></c:title>" +
+                    "<c:title><c:tx><c:rich><a:bodyPr/><a:p><a:r><a:t>Revenue </a:t></a:r><a:r><a:t>by Region</a:t></a:r></a:p><a:p><a:r><a:t>FY2024</a:t></a:r></a:p></c:rich></c:tx></c:title>" +
                     "<c:plotArea><c:barChart><c:ser><c:idx val=\"0\"/><c:order val=\"0\"/><c:tx><c:strRef><c:f>Sheet1!$B$1</c:f><c:strCache><c:ptCount val=\"1\"/>" +
                     "<c:pt idx=\"0\"><c:v>2024</c:v></c:pt></c:strCache></c:strRef></c:tx></c:ser></c:barChart></c:plotArea></c:chart></c:chartSpace>");
                 var dataId = AddXmlPart<DiagramDataPart>(main,
@@ -182,14 +184,14 @@ namespace OOXML2Txt.Tests
 
             var (exitCode, text) = Convert(path);
             Assert.Equal(0, exitCode);
-            Assert.Equal(Lines("[Chart: Revenue by Region]", "", "Plan", "Build", "", "End.", ""), text);
+            Assert.Equal(Lines("[Chart: Revenue by Region FY2024]", "", "Plan", "Build", "", "End.", ""), text);
 
             (exitCode, text) = Convert(path, "/all");
             Assert.Equal(0, exitCode);
             Assert.Equal(Lines("[Chart 1]", "", "[SmartArt 1]", "", "End.", "", "",
                 "[Referenced Object Details]",
                 "[Chart 1]",
-                "    Title: Revenue by Region",
+                "    Title: Revenue by Region FY2024",
                 "    Type: Bar",
                 "    Series: 2024", "",
                 "[SmartArt 1]",

@@ -180,8 +180,8 @@ namespace OOXML2Txt.Tests
 
         /// <summary>
         /// Two sheets: text with a comma and with quotes, a currency-style number, a date, a
-        /// percentage, a formula and a #DIV/0! error on the first; text and an empty row on the
-        /// second.
+        /// percentage, a formula, a #DIV/0! error and text with a line break on the first; text and
+        /// an empty row on the second.
         /// </summary>
         public static string CreateSalesXlsx(string name = "sales.xlsx")
         {
@@ -205,6 +205,9 @@ namespace OOXML2Txt.Tests
                 sales.Cell("A3").Value = "Say \"hi\"";
                 sales.Cell("B3").FormulaA1 = "B2*2";
                 sales.Cell("D3").FormulaA1 = "1/0";
+                sales.Cell("A4").Value = "line1\nline2";
+                sales.Cell("B4").Value = -42.5;
+                sales.Cell("B4").Style.NumberFormat.Format = "0.00";
 
                 var notes = workbook.AddWorksheet("Notes");
                 notes.Cell("B1").Value = "Checked";

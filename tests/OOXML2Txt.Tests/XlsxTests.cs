@@ -15,7 +15,8 @@ namespace OOXML2Txt.Tests
                 "[Sheet: Sales]",
                 "Item,Amount,Date,Share",
                 "\"Widgets, large\",\"1,234.50\",1/1/2024,12.50%",
-                "\"Say \"\"hi\"\"\",2469,,#DIV/0!", "",
+                "\"Say \"\"hi\"\"\",2469,,#DIV/0!",
+                "\"line1\nline2\",-42.50", "",
                 "[Sheet: Notes]",
                 ",Checked",
                 "Done", "", ""), text);
@@ -48,7 +49,7 @@ namespace OOXML2Txt.Tests
 
             Assert.Equal(0, exitCode);
             Assert.StartsWith(Lines("Item,Amount,Date,Share", "\"Widgets, large\",1234.5,"), text);
-            Assert.EndsWith(Lines("\"Say \"\"hi\"\"\",2469,,", ",Checked", ",", "Done,", ""), text);
+            Assert.EndsWith(Lines("\"Say \"\"hi\"\"\",2469,,", "\"line1\nline2\",-42.5,,", ",Checked", ",", "Done,", ""), text);
         }
     }
 }
