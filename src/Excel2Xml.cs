@@ -4,6 +4,7 @@ namespace OOXML2Txt
 
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Xml;
@@ -17,7 +18,7 @@ namespace OOXML2Txt
         #region member variables
 
         private static string bodyXpath = "/worksheet/sheetData";
-        private static string sharedStringsXPath = "/worksheet/si//t";
+        private static string sharedStringsXPath = "/worksheet/si";
         private static string cellStylesXPath = "/worksheet/cellXfs/xf";
 
         #endregion
@@ -50,7 +51,14 @@ namespace OOXML2Txt
 			XmlNodeList nodes = xmlDoc.DocumentElement.SelectNodes(xpath);
 			foreach (XmlNode node in nodes)
 			{
-				stringTable.Add(node.InnerText);
+				// One entry per string item: its formatted runs are joined, and phonetic runs
+				// (rPh) are left out.
+				StringBuilder text = new StringBuilder();
+				foreach (XmlNode textNode in node.SelectNodes("t|r/t"))
+				{
+					text.Append(textNode.InnerText);
+				}
+				stringTable.Add(text.ToString());
 			}
 
             return stringTable;
@@ -65,13 +73,9 @@ namespace OOXML2Txt
             {
                 XmlAttribute attr = xfNode.Attributes["numFmtId"];
 
-                if (attr != null)
-                {
-                    // int.Parse throws on a non-numeric numFmtId. The xf entries without the
-                    // attribute are skipped, so list positions match cellXfs indexes only when
-                    // every xf carries numFmtId.
-                    numFormat.Add(int.Parse(attr.Value));
-                }
+                // int.Parse throws on a non-numeric numFmtId. An xf entry without the attribute
+                // has the general format, 0, so list positions match cellXfs indexes.
+                numFormat.Add(attr != null ? int.Parse(attr.Value) : 0);
             }
 
             return numFormat;
@@ -132,6 +136,14 @@ namespace OOXML2Txt
                                     continue;
                                 }
 
+                                // A cell reference such as "C1" places the value in its own
+                                // column; cells the file leaves out become empty positions.
+                                string reference = xmlReader.GetAttribute("r");
+                                while (reference != null && xlsRow.Count < GetColumnNumber(reference) - 1)
+                                {
+                                    xlsRow.Add(string.Empty);
+                                }
+
                                 // Self-closing cells still count as a position, so the columns in
                                 // this row stay aligned.
                                 if (xmlReader.IsEmptyElement)
@@ -154,13 +166,20 @@ namespace OOXML2Txt
                                     // reader, so the outer Read() continues after the value.
                                     xmlReader.Read();
 
+                                    // A formula comes before its cached value and is skipped, so
+                                    // the value is read.
+                                    if (xmlReader.Name == "f")
+                                    {
+                                        xmlReader.Skip();
+                                    }
+
                                     data = xmlReader.ReadElementString();
                                 }
                                 catch (XmlException)
                                 {
                                     // A cell whose first child is not a simple text element throws
-                                    // here and is skipped entirely, which shifts the following
-                                    // cells left in that row.
+                                    // here and is skipped entirely; following cells without a
+                                    // reference then shift left in that row.
                                     continue;
                                 }
 
@@ -314,18 +333,17 @@ namespace OOXML2Txt
                 case 16:
                     return "%d-MMM";
                 case 17:
-                    // This pattern uses lowercase "mm", which .NET reads as minutes, not months.
-                    return "mmm-yy";
+                    return "MMM-yy";
                 case 18:
                     return "%h:mm tt";
                 case 19:
                     return "%h:mm:ss tt";
                 case 20:
-                    return "%h:mm";
+                    return "%H:mm";
                 case 21:
-                    return "%h:mm:ss";
+                    return "%H:mm:ss";
                 case 22:
-                    return "%M/%d/yy %h:mm";
+                    return "%M/%d/yy %H:mm";
             }
 
             return string.Empty;
@@ -335,20 +353,15 @@ namespace OOXML2Txt
         {
             try
             {
-                // This parse uses the current culture, so under a culture that uses a comma as the
-                // decimal separator, a cell value such as "45000.5" will not parse as intended.
-                float fJulianNumber = float.Parse(strJulianNumber);
-                int DaynHours = (int)Math.Floor(fJulianNumber);
-                // The fractional part of the serial is the time of day. For example, 45000.75
-                // gives 0.75 * 24 = 18 hours and 0 minutes. Because float holds only about seven
-                // significant digits, seconds (and sometimes minutes) can come out one lower than
-                // expected.
-                float hregex = ((fJulianNumber - DaynHours) * 24);
-                int hours = (int)Math.Floor(hregex);
-                
-                float mregex = ((hregex - hours) * 60);
-                int minutes = (int)Math.Floor(mregex);
-                int seconds = (int)Math.Floor((mregex - minutes) * 60);
+                // Cell values are stored with a dot as the decimal separator, whatever the culture.
+                double fJulianNumber = double.Parse(strJulianNumber, CultureInfo.InvariantCulture);
+                // The fractional part of the serial is the time of day, rounded to the nearest
+                // second. For example, 45000.75 gives 0.75 * 24 = 18 hours and 0 minutes.
+                long totalSeconds = (long)Math.Round(fJulianNumber * 86400);
+                int DaynHours = (int)(totalSeconds / 86400);
+                int hours = (int)(totalSeconds % 86400 / 3600);
+                int minutes = (int)(totalSeconds % 3600 / 60);
+                int seconds = (int)(totalSeconds % 60);
 
                 int day;
                 int month;

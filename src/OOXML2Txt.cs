@@ -186,8 +186,10 @@ namespace OOXML2Txt
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException))
             {
+                // A file that is not a zip archive, or whose content list does not parse, is left
+                // unsupported; a file that cannot be read fails with its own error.
             }
         }
 
@@ -246,9 +248,9 @@ namespace OOXML2Txt
                         }
 
                         var buffer = new byte[4096];
-                        var zipStream = zip.GetInputStream(zipEntry);
 
-                        // Used using statement to ensure the stream is properly closed
+                        // Used using statement to ensure the streams are properly closed
+                        using (var zipStream = zip.GetInputStream(zipEntry))
                         using (var streamWriter = File.Create(tempEntry))
                         {
                             StreamUtils.Copy(zipStream, streamWriter, buffer);
@@ -293,7 +295,9 @@ namespace OOXML2Txt
                     case FileType.Excel:
                         if (!NewFeatures)
                         {
-                            retString.Append(ReadExcelFile());
+                            // The whole workbook is read on each pass, so the builder is replaced,
+                            // not appended to, when several parts were recorded.
+                            retString = new StringBuilder(ReadExcelFile());
                         }
                         else
                         {
@@ -308,7 +312,8 @@ namespace OOXML2Txt
                     case FileType.PowerPoint:
                         if (!NewFeatures)
                         {
-                            retString.Append(ExtractTextFromPowerPoint());
+                            // Every slide is read on each pass, as for Excel above.
+                            retString = new StringBuilder(ExtractTextFromPowerPoint());
                         }
                         else
                         {
@@ -715,15 +720,14 @@ namespace OOXML2Txt
             {
                 return 0;
             }
+            // An empty string sorts before a non-empty one, whichever argument it is.
             if (s1.Equals(string.Empty))
             {
                 return -1;
             }
-            // Returns -1 for either argument being empty, so the order of an empty and a non-empty
-            // string depends on which is first.
             if (s2.Equals(string.Empty))
             {
-                return -1;
+                return 1;
             }
 
             bool isLetterOrDigit1 = Char.IsLetterOrDigit(s1, 0);
@@ -808,8 +812,8 @@ namespace OOXML2Txt
             }
             while (nextPos2 < s2.Length);
 
-            // Reached when s2 runs out first, yet still reports s1 as smaller.
-            return -1;
+            // Reached when s2 runs out first, so s2 is a prefix of s1 and sorts first.
+            return 1;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using DocumentFormat.OpenXml.Features;
 using DocumentFormat.OpenXml.Packaging;
 using System;
 using System.IO;
@@ -7,8 +8,8 @@ namespace OOXML2Txt
     public static class OpenXmlFileHelper
     {
         /// <summary>
-        /// The caller owns the returned package; the stream opened here has no other owner and is
-        /// not closed by this method.
+        /// The caller owns the returned package; disposing it closes the stream opened here and
+        /// deletes any temporary copy.
         /// </summary>
         public static TPackage TryOpen<TPackage>(string filePath) where TPackage : OpenXmlPackage
         {
@@ -16,7 +17,7 @@ namespace OOXML2Txt
             {
                 // Open the file with read-only FileShare mode
                 var stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                return Open<TPackage>(stream);
+                return Open<TPackage>(stream, stream.Dispose);
             }
             catch (IOException)
             {
@@ -26,7 +27,26 @@ namespace OOXML2Txt
 
                 // Open the temporary file with read-only FileShare mode
                 var stream = File.Open(tempFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                return Open<TPackage>(stream);
+                return Open<TPackage>(stream, () => { stream.Dispose(); File.Delete(tempFilePath); });
+            }
+        }
+
+        /// <summary>
+        /// Opens the package on the stream; release runs when the package is disposed, or at once
+        /// when the stream does not open as a package.
+        /// </summary>
+        private static TPackage Open<TPackage>(Stream stream, Action release) where TPackage : OpenXmlPackage
+        {
+            try
+            {
+                var package = Open<TPackage>(stream);
+                package.Features.GetRequired<IDisposableFeature>().Register(release);
+                return package;
+            }
+            catch
+            {
+                release();
+                throw;
             }
         }
 

@@ -197,10 +197,9 @@ namespace OOXML2Txt
                 return result;
             }
 
-            // Adding the first prefix's length and then subtracting it again leaves the first line
-            // wrapped to exactly wrapLength characters of text, so each total line is wrapLength
-            // plus its prefix.
-            wrapLength += firstLinePrefix.Length;
+            // The prefix counts toward the wrap length, so a line and its prefix together fit in
+            // wrapLength characters; a prefix that leaves no room turns wrapping off, as a
+            // non-positive length does.
             int firstLineLength = wrapLength - firstLinePrefix.Length;
             var lines = WrapLines(text, firstLineLength).ToList();
 

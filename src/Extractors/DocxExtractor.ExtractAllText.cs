@@ -237,8 +237,7 @@ namespace OOXML2Txt.Extractors
                         }
                     }
                     // Reached when no paragraph follows, or the next one has no text: the drop-cap
-                    // letter is dropped and only the frame is skipped.
-                    i++;
+                    // letter is dropped and only the frame, already passed above, is skipped.
                     continue;
                 }
 
@@ -252,10 +251,10 @@ namespace OOXML2Txt.Extractors
             {
                 // The final section's properties sit directly under Body, not in a paragraph, so
                 // the marker still open here belongs to that section.
-                int finalSectionParaIndex = bodyElements.FindLastIndex(e => (e is Paragraph p && p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null) || e is SectionProperties);
-                // Only when real content follows the last section break is the final section
-                // wrapped; otherwise its marker is just removed.
-                if (finalSectionParaIndex >= 0 && bodyElements.Skip(finalSectionParaIndex + 1).Any(e => !(e is SectionProperties) && !(e is OpenXmlMiscNode)))
+                int finalSectionParaIndex = bodyElements.FindLastIndex(e => e is Paragraph p && p.ParagraphProperties?.GetFirstChild<SectionProperties>() != null);
+                // Only when real content follows the last section break, or the start of a body
+                // without one, is the final section wrapped; otherwise its marker is just removed.
+                if (bodyElements.Skip(finalSectionParaIndex + 1).Any(e => !(e is SectionProperties) && !(e is OpenXmlMiscNode)))
                 {
                     int? colCount = mainPart.Document.Body.GetFirstChild<SectionProperties>()?.GetFirstChild<Columns>()?.ColumnCount?.Value;
                     int columns = colCount ?? 1;

@@ -84,7 +84,8 @@ namespace OOXML2Txt.Extractors
                 ref state.ImageCounter,
                 args.AllDetails, args.DetailKeysInOrder,
                 mainPart,
-                id => mainPart.GetPartById(id));
+                // The image belongs to the part holding the drawing, such as a header.
+                id => (drawing.Ancestors<OpenXmlPartRootElement>().FirstOrDefault()?.OpenXmlPart ?? mainPart).GetPartById(id));
         }
 
         private void ProcessHyperlink(Hyperlink hyperlink, List<Tuple<string, RunPropertiesEx>> segments, MainDocumentPart mainPart, DocxProcessArgs args, DocxProcessingState state)
@@ -96,11 +97,11 @@ namespace OOXML2Txt.Extractors
             var detailKey = $"[{name}]";
 
             // Used when there is no relationship id or anchor; a relationship id that does not
-            // resolve also keeps "#".
+            // resolve, in the part holding the link such as a footnotes part, also keeps "#".
             var url = "#";
             if (hyperlink.Id != null && !string.IsNullOrEmpty(hyperlink.Id.Value))
             {
-                var rel = mainPart?.HyperlinkRelationships.FirstOrDefault(r => r.Id == hyperlink.Id.Value);
+                var rel = (hyperlink.Ancestors<OpenXmlPartRootElement>().FirstOrDefault()?.OpenXmlPart ?? mainPart)?.HyperlinkRelationships.FirstOrDefault(r => r.Id == hyperlink.Id.Value);
                 // Percent-escapes are decoded for readable output, e.g. "%20" becomes a space.
                 if (rel != null) { url = Uri.UnescapeDataString(rel.Uri.ToString()); }
             }
@@ -1026,8 +1027,9 @@ namespace OOXML2Txt.Extractors
             var cellAlign = cell.TableCellProperties?.GetFirstChild<Justification>()?.Val;
             if (cellAlign != null) { return cellAlign.Value; }
 
-            var rowAlign = (cell.Parent as TableRow)?.TableRowProperties?.GetFirstChild<Justification>()?.Val;
-            if (rowAlign != null) { return rowAlign.Value; }
+            // Rows and table styles hold a table justification, whose values are paragraph ones too.
+            var rowAlign = (cell.Parent as TableRow)?.TableRowProperties?.GetFirstChild<TableJustification>()?.Val;
+            if (rowAlign != null) { return new JustificationValues(rowAlign.InnerText); }
 
             var tableStyleId = table.GetFirstChild<TableProperties>()?.TableStyle?.Val?.Value;
             if (!string.IsNullOrEmpty(tableStyleId))
@@ -1035,8 +1037,8 @@ namespace OOXML2Txt.Extractors
                 if (mainPart.StyleDefinitionsPart?.Styles != null)
                 {
                     var style = mainPart.StyleDefinitionsPart.Styles.Elements<Style>().FirstOrDefault(s => s.StyleId == tableStyleId && s.Type == StyleValues.Table);
-                    var stylePropsAlign = style?.StyleTableProperties?.GetFirstChild<Justification>()?.Val;
-                    if (stylePropsAlign != null) { return stylePropsAlign.Value; }
+                    var stylePropsAlign = style?.StyleTableProperties?.GetFirstChild<TableJustification>()?.Val;
+                    if (stylePropsAlign != null) { return new JustificationValues(stylePropsAlign.InnerText); }
 
                     var stylePropsParaAlign = style?.StyleParagraphProperties?.GetFirstChild<Justification>()?.Val;
                     if (stylePropsParaAlign != null) { return stylePropsParaAlign.Value; }

@@ -237,6 +237,8 @@ namespace OOXML2Txt.Extractors
             else
             {
                 state.LastListSubsequentIndent = null;
+                // A blank paragraph ends bibliography mode here too.
+                if (string.IsNullOrWhiteSpace(para.InnerText)) { state.InBibliographySection = false; }
             }
         }
 
@@ -624,11 +626,11 @@ namespace OOXML2Txt.Extractors
                 case "decimal":
                     return $"{currentLevelIndex}";
                 case "lowerletter":
-                    // Letters past 26 continue into the characters after 'z' or 'Z'; zero or
-                    // negative counts give characters before 'a'.
-                    return $"{(char)('a' + currentLevelIndex - 1)}";
+                    // Letters past 26 repeat, so 27 is "aa" and 53 is "aaa"; callers pass counts
+                    // from 1.
+                    return new string((char)('a' + (currentLevelIndex - 1) % 26), (currentLevelIndex - 1) / 26 + 1);
                 case "upperletter":
-                    return $"{(char)('A' + currentLevelIndex - 1)}";
+                    return new string((char)('A' + (currentLevelIndex - 1) % 26), (currentLevelIndex - 1) / 26 + 1);
                 case "lowerroman":
                     return ToRoman(currentLevelIndex).ToLower() ?? ""; ;
                 case "upperroman":

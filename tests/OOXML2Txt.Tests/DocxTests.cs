@@ -4,6 +4,8 @@ using Xunit;
 using static OOXML2Txt.Tests.TestDocuments;
 using Charts = DocumentFormat.OpenXml.Drawing.Charts;
 using Diagrams = DocumentFormat.OpenXml.Drawing.Diagrams;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using Graphic = DocumentFormat.OpenXml.Drawing.Graphic;
 using GraphicData = DocumentFormat.OpenXml.Drawing.GraphicData;
 
 namespace OOXML2Txt.Tests
@@ -74,6 +76,43 @@ namespace OOXML2Txt.Tests
 
             Assert.Equal(0, exitCode);
             Assert.Contains(Lines("See [our site", "(https://example.com/)] for", "details[F1].", ""), text);
+
+            // The indent counts toward the length.
+            (exitCode, text) = Convert(CreateDocx("indented.docx",
+                new Paragraph(new ParagraphProperties(new Indentation { Left = "1440" }), new Run(new Text("one two three four five six seven eight")))), "/wrap:30");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(Lines("          one two three four", "          five six seven eight", ""), text);
+        }
+
+        [Fact]
+        public void DropCapsNotesHeadersAndColumnSectionsKeepTheirContent()
+        {
+            var path = CreateDocx("parts.docx", main =>
+            {
+                var notes = main.AddNewPart<FootnotesPart>();
+                var link = notes.AddHyperlinkRelationship(new System.Uri("https://example.org/notes"), true);
+                notes.Footnotes = new Footnotes(new Footnote(new Paragraph(new Run(new Text("See ")), new Hyperlink(new Run(new Text("notes"))) { Id = link.Id })) { Id = 1 });
+                var header = main.AddNewPart<HeaderPart>();
+                AddPng(header, "rIdLogo");
+                var watermark = new DW.Anchor(new DW.Extent { Cx = 1828800, Cy = 914400 }, new DW.DocProperties { Id = 2, Name = "Logo" }, new Graphic(PictureGraphic("rIdLogo"))) { BehindDoc = true };
+                header.Header = new Header(new Paragraph(new Run(new Drawing(watermark))));
+                return new DocumentFormat.OpenXml.OpenXmlElement[]
+                {
+                    new Paragraph(new ParagraphProperties(new FrameProperties { DropCap = DropCapLocationValues.Drop }), new Run(new Text("T"))),
+                    new Table(new TableRow(Cell("After"), Cell("the drop cap"))),
+                    new Paragraph(new Run(new Text("Body")), new Run(new FootnoteReference { Id = 1 })),
+                    new SectionProperties(new HeaderReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }, new Columns { ColumnCount = 2 })
+                };
+            });
+
+            var (exitCode, text) = Convert(path);
+            Assert.Equal(0, exitCode);
+            Assert.Equal(Lines("| After | the drop cap |", "", "Body[F1]", "", "[Footnotes]", "[F1] See [notes (https://example.org/notes)]", ""), text);
+
+            (exitCode, text) = Convert(path, "/all");
+            Assert.Equal(0, exitCode);
+            Assert.Contains(Lines("[Begin 2-column section]", "| After | the drop cap |", "", "Body[F1]", "", "[End 2-column section]", ""), text);
+            Assert.Contains(Lines("[Image 1]: PNG", "    Dimensions: 2.00 in x 1.00 in", ""), text);
         }
 
         [Fact]

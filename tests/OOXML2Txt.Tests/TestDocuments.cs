@@ -77,7 +77,7 @@ namespace OOXML2Txt.Tests
         public static string CreateReportDocx(string name = "report.docx")
         {
             var path = Path.Combine(Folder, name);
-            // Built once a run: the program leaves its input file open.
+            // Built once a run.
             if (File.Exists(path)) { return path; }
             using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
             {
@@ -186,7 +186,7 @@ namespace OOXML2Txt.Tests
         public static string CreateSalesXlsx(string name = "sales.xlsx")
         {
             var path = Path.Combine(Folder, name);
-            // Built once a run: the program leaves its input file open.
+            // Built once a run.
             if (File.Exists(path)) { return path; }
             using (var workbook = new XLWorkbook())
             {
@@ -292,7 +292,8 @@ namespace OOXML2Txt.Tests
         /// </summary>
         public static void AddPng(OpenXmlPartContainer parent, string id)
         {
-            var image = parent is MainDocumentPart main ? main.AddImagePart(ImagePartType.Png, id) : ((SlidePart)parent).AddImagePart(ImagePartType.Png, id);
+            var image = parent is MainDocumentPart main ? main.AddImagePart(ImagePartType.Png, id)
+                : parent is HeaderPart header ? header.AddImagePart(ImagePartType.Png, id) : ((SlidePart)parent).AddImagePart(ImagePartType.Png, id);
             using (var stream = new MemoryStream(Png)) { image.FeedData(stream); }
         }
 
@@ -302,7 +303,7 @@ namespace OOXML2Txt.Tests
         /// </summary>
         public static string CreateDeckPptx(string name = "deck.pptx")
         {
-            // Built once a run: the program leaves its input file open.
+            // Built once a run.
             if (File.Exists(Path.Combine(Folder, name))) { return Path.Combine(Folder, name); }
             return CreatePptx(name, presentationPart =>
             {
