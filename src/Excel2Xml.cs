@@ -139,7 +139,8 @@ namespace OOXML2Txt
                                 // A cell reference such as "C1" places the value in its own
                                 // column; cells the file leaves out become empty positions.
                                 string reference = xmlReader.GetAttribute("r");
-                                while (reference != null && xlsRow.Count < GetColumnNumber(reference) - 1)
+                                int column = reference != null ? GetColumnNumber(reference) : 0;
+                                while (xlsRow.Count < column - 1)
                                 {
                                     xlsRow.Add(string.Empty);
                                 }
