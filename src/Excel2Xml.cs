@@ -13,15 +13,11 @@ namespace OOXML2Txt
 
     public class Excel2Xml
     {
-        #region constructors and destructors
-
         #region member variables
 
         private static string bodyXpath = "/worksheet/sheetData";
         private static string sharedStringsXPath = "/worksheet/si";
         private static string cellStylesXPath = "/worksheet/cellXfs/xf";
-
-        #endregion
 
         #endregion
 

@@ -898,8 +898,6 @@ namespace OOXML2Txt.Extractors
 
             return ExtractCellTextCommon<RunPropertiesEx>(cell, table, mainPart,
                 docxArgs.AllDetails, docxArgs.DetailKeysInOrder, docxArgs.IsInTable,
-                
-                // Extensions
                 para =>
                 {
                     var result = TryGetListPrefix((Paragraph)para, (MainDocumentPart)mainPart, docxArgs, docxState, out var fullPrefix, out var subsequentIndent);
@@ -946,7 +944,6 @@ namespace OOXML2Txt.Extractors
             return sb.ToString().Trim();
         }
 
-        // +++ EXTRAS FOR ExtractAllText() +++ [SdtElement, Dates]
         private void ProcessSdtElement(SdtElement sdtElement, List<Tuple<string, RunPropertiesEx>> segments, MainDocumentPart mainPart, DocxProcessArgs args, DocxProcessingState state)
         {
             // Control details are shown only outside tables; a control with neither title, tag nor
@@ -1046,9 +1043,7 @@ namespace OOXML2Txt.Extractors
             }
             return null;
         }
-        // --- EXTRAS FOR ExtractAllText() --- 
 
-        // +++ EXTRAS FOR ProcessGraphicFrame() +++
         private string ProcessWordArt(Drawing drawing, MainDocumentPart mainPart, DocxProcessArgs args, DocxProcessingState state)
         {
             return ProcessWordArtCommon(drawing,
@@ -1164,9 +1159,7 @@ namespace OOXML2Txt.Extractors
                 return null;
             }
         }
-        // --- EXTRAS FOR ProcessGraphicFrame() --- 
 
-        // +++ EXTRAS FOR ProcessParagraph() +++
         private Tuple<int, int> GetEffectiveIndents(Paragraph para, MainDocumentPart mainPart, bool inBibliography)
         {
             var indents = GetParagraphIndentation(para, mainPart);
@@ -1182,7 +1175,6 @@ namespace OOXML2Txt.Extractors
 
             return Tuple.Create(paragraphIndentSpaces, wrapIndentSpaces);
         }
-        // --- EXTRAS FOR ProcessParagraph() ---
 
         private string GetFieldPlaceholder(string instruction)
         {

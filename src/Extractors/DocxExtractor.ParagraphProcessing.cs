@@ -687,15 +687,11 @@ namespace OOXML2Txt.Extractors
         /// </summary>
         private class DocxProcessingState
         {
-            #region Settings
-
             public string LastListSubsequentIndent = null;
             public bool InBibliographySection = false;
 
             public bool ShouldSkipNextFieldResult = false;
             public int SectionMarkerIndex = 0;
-
-            #endregion
 
             public int ImageCounter = 1;
             public int LinkCounter = 1;
