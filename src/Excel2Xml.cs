@@ -204,10 +204,7 @@ namespace OOXML2Txt
                                         if (val >= 14 && val <= 22)
                                         {
                                             // https://support.microsoft.com/en-us/office/date-systems-in-excel-e7fe7167-48a9-4b96-bb53-5612a800b487
-                                            string formatStr = GetDateFormat(val);
-                                            DateTime dt1 = GetDateFromJulianInteger(data);
-
-                                            xlsRow.Add(dt1.ToString(formatStr));
+                                            xlsRow.Add(GetDateFromJulianInteger(data).ToString(GetDateFormat(val)));
                                         }
                                         else
                                         {
@@ -291,13 +288,8 @@ namespace OOXML2Txt
 
         private static Int32 GetColumnNumber(String cell)
         {
-            // Create a regular expression to test the cell value
-            String numberPattern = "[0-9]+";
-            String numberReplacement = String.Empty;
-            Regex numericResult = new Regex(numberPattern);
-
             // Remove the cell reference digits
-            String columnReference = numericResult.Replace(cell, numberReplacement);
+            String columnReference = Regex.Replace(cell, "[0-9]+", String.Empty);
 
             // Get the column as a numerical value
             int resultValue = 0;   // final result
@@ -306,7 +298,7 @@ namespace OOXML2Txt
             {
                 // Column letters are read as base 26 with A=1, so "AB12" becomes "AB", which gives
                 // 1*26 + 2 = 28. Only uppercase letters give correct results.
-                resultValue += ((Int32)columnReference[pos] - (Int32)'A' + 1) * exp;
+                resultValue += (columnReference[pos] - 'A' + 1) * exp;
                 exp *= 26;
             }
 
@@ -401,9 +393,7 @@ namespace OOXML2Txt
                     year = (100 * (e - 49)) + h + f;
                 }
 
-                var dt = new DateTime(year, month, day, hours, minutes, seconds);
-                
-                return dt;
+                return new DateTime(year, month, day, hours, minutes, seconds);
             }
             catch (Exception)
             {

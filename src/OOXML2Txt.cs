@@ -24,7 +24,7 @@ namespace OOXML2Txt
     internal class OOXML2Txt : IDisposable
     {
 
-        internal enum ExitCode : int
+        internal enum ExitCode
         {
             Success = 0,
             BadCommandLine = 1,
@@ -53,8 +53,7 @@ namespace OOXML2Txt
         public OOXML2Txt(string fileName)
         {
             _file = fileName;
-            var id = Guid.NewGuid();
-            _tmploc = Path.GetTempPath() + id.ToString();
+            _tmploc = Path.GetTempPath() + Guid.NewGuid().ToString();
             if (!Directory.Exists(_tmploc))
             {
                 Directory.CreateDirectory(_tmploc);
@@ -239,7 +238,7 @@ namespace OOXML2Txt
                         {
                             continue;
                         }
-                        xmlFilesList.Add(Path.Combine(contentsPath, zipEntry.Name));
+                        xmlFilesList.Add(tempEntry);
 
                         var tempEntryFolder = Path.GetDirectoryName(tempEntry);
                         if (tempEntryFolder.Length > 0)
@@ -261,8 +260,7 @@ namespace OOXML2Txt
 
             // Names containing "sheet" sort first, then the rest in natural order, so "sheet2.xml"
             // precedes "sheet10.xml".
-            var sc = new StringLogicalComparer();
-            xmlFilesList.Sort(sc);
+            xmlFilesList.Sort(new StringLogicalComparer());
 
             var retString = new StringBuilder();
             foreach (var xmlFile in xmlFilesList)
@@ -763,7 +761,7 @@ namespace OOXML2Txt
                         }
                         else
                         {
-                            result = (s1[nextPos1]).CompareTo(s2[nextPos2]);
+                            result = s1[nextPos1].CompareTo(s2[nextPos2]);
                         }
 
                         if (result != 0)
@@ -822,15 +820,9 @@ namespace OOXML2Txt
         /// </summary>
         private static int CompareNum(string s1, ref int i1, string s2, ref int i2)
         {
-            // set up some starting conditions
-            int ptr1NzStart = i1;
-            int ptr2NzStart = i2;
-            int ptr1End = i1;
-            int ptr2End = i2;
-
             // first we need to figure out where the number ends
-            ScanNumEnd(s1, i1, out ptr1End, out ptr1NzStart);
-            ScanNumEnd(s2, i2, out ptr2End, out ptr2NzStart);
+            ScanNumEnd(s1, i1, out int ptr1End, out int ptr1NzStart);
+            ScanNumEnd(s2, i2, out int ptr2End, out int ptr2NzStart);
 
             int start1 = i1;
             i1 = ptr1End - 1;
@@ -861,7 +853,7 @@ namespace OOXML2Txt
 
             while (i <= i1)
             {
-                int result = (s1[i]).CompareTo(s2[j]);
+                int result = s1[i].CompareTo(s2[j]);
                 if (result != 0)
                 {
                     return result;

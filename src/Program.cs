@@ -14,8 +14,7 @@ namespace OOXML2Txt
 
             try
             {
-                string arch = "Win32";
-                Console.WriteLine("OOXML2Txt - Open XML (Word, Excel, PowerPoint 2007+) to Text Converter (" + arch + ")");
+                Console.WriteLine("OOXML2Txt - Open XML (Word, Excel, PowerPoint 2007+) to Text Converter (Win32)");
                 Console.WriteLine("Version 2.0.0 - Copyright 2010-2026 PelbeLia, LLC");
 
                 // Both input and output paths are required; options after them may come in any
@@ -69,7 +68,7 @@ namespace OOXML2Txt
                         }
                         excelOptions.ErrorHandlingMode = errModeEnum;
                     }
-                    else if (args[i].Equals($"/!nf", StringComparison.OrdinalIgnoreCase))
+                    else if (args[i].Equals("/!nf", StringComparison.OrdinalIgnoreCase))
                     {
                         newFeatures = false;
                     }

@@ -275,7 +275,7 @@ namespace OOXML2Txt.Extractors
                 // Leaves at most three trailing line breaks, giving one blank line before the
                 // details heading.
                 output.CollapseTrailingLinebreaks(3);
-                output.AppendLine($"[Referenced Object Details]");
+                output.AppendLine("[Referenced Object Details]");
                 foreach (var key in args.DetailKeysInOrder)
                 {
                     if (args.AllDetails.TryGetValue(key, out var detailSb))
@@ -336,8 +336,7 @@ namespace OOXML2Txt.Extractors
             string sectionContent = tempSb.ToString().Trim();
             if (!string.IsNullOrEmpty(sectionContent))
             {
-                var sectionMarker = $"[{sectionLabel}]";
-                output.AppendLine(sectionMarker);
+                output.AppendLine($"[{sectionLabel}]");
                 // Blank lines are removed and each remaining line is emitted once. Identical
                 // headers across sections, such as first-page and default, therefore collapse to a
                 // single line.
@@ -362,8 +361,7 @@ namespace OOXML2Txt.Extractors
         {
             if (state.FoundWatermarkTexts.Any())
             {
-                var label = $"[Watermark]";
-                output.AppendLine(label);
+                output.AppendLine("[Watermark]");
                 foreach (var text in state.FoundWatermarkTexts)
                 {
                     AppendDetailLine(output, "", text);

@@ -118,7 +118,8 @@ namespace OOXML2Txt.Extractors
 
                 segments.Add(Tuple.Create($"[{name}: ", new RunPropertiesEx(typeof(Hyperlink))));
             }
-            else {
+            else
+            {
                 segments.Add(Tuple.Create("[", new RunPropertiesEx(typeof(Hyperlink))));
             }
 
@@ -273,9 +274,7 @@ namespace OOXML2Txt.Extractors
                 {
                     var ole = el.Descendants<DocumentFormat.OpenXml.Vml.Office.OleObject>().FirstOrDefault();
                     if (ole == null) return (null, null, null, "Could not read OLE properties to identify file type.");
-                    var rId = ole.ProgId?.Value; var relId = ole.Id?.Value;
-                    var type = $"Embedded Object";
-                    return (rId, relId, type, null);
+                    return (ole.ProgId?.Value, ole.Id?.Value, "Embedded Object", null);
                 },
                 id => TryGetPartById<OpenXmlPart>(mainPart, id));
         }
@@ -309,16 +308,15 @@ namespace OOXML2Txt.Extractors
                 // counter.
                 if (!string.IsNullOrEmpty(content) || alt != NoDescription)
                 {
-                    var textboxLabelBase = $"[Textbox {state.TextBoxCounter}]";
                     string textboxLabel;
                     if (OOXML2Txt.ExtractAllElements)
                     {
-                        textboxLabel = $"{textboxLabelBase}";
-                        var sb2 = new StringBuilder();
-                        sb2.AppendLine($"{textboxLabel}:");
-                        if (alt != NoDescription) { AppendDetailLine(sb2, "Alt Text", alt); }
-                        if (!string.IsNullOrEmpty(content)) { AppendDetailLine(sb2, "Content", content); }
-                        args.AllDetails[textboxLabel] = sb2;
+                        textboxLabel = $"[Textbox {state.TextBoxCounter}]";
+                        var details = new StringBuilder();
+                        details.AppendLine($"{textboxLabel}:");
+                        if (alt != NoDescription) { AppendDetailLine(details, "Alt Text", alt); }
+                        if (!string.IsNullOrEmpty(content)) { AppendDetailLine(details, "Content", content); }
+                        args.AllDetails[textboxLabel] = details;
                         args.DetailKeysInOrder.Add(textboxLabel);
 
                         state.TextBoxCounter++;
@@ -326,7 +324,7 @@ namespace OOXML2Txt.Extractors
                     else
                     {
                         // In brief mode the text box content is placed inline with no label.
-                        textboxLabel = $"{content}";
+                        textboxLabel = content;
                     }
                     return textboxLabel;
                 }
@@ -365,7 +363,8 @@ namespace OOXML2Txt.Extractors
 
                 state.ImageCounter++;
             }
-            else{
+            else
+            {
                 // In brief mode only alt text is shown, and no image number is taken.
                 label = "";
                 if (!string.IsNullOrWhiteSpace(altText) && altText != NoDescription) { label = $"[{altText}]"; }
@@ -555,24 +554,23 @@ namespace OOXML2Txt.Extractors
             // 3. Format
             if (!string.IsNullOrEmpty(content) || altText != NoDescription)
             {
-                var textboxLabelBase = $"[Textbox {state.TextBoxCounter}]";
                 string label;
                 if (OOXML2Txt.ExtractAllElements)
                 {
-                    label = $"{textboxLabelBase}";
-                    var sb2 = new StringBuilder();
-                    sb2.AppendLine($"{label}");
-                    if (altText != NoDescription) { AppendDetailLine(sb2, "Alt Text", altText); }
-                    if (!string.IsNullOrEmpty(dims)) { AppendDetailLine(sb2, "Dimensions", dims); }
-                    if (!string.IsNullOrEmpty(content)) { AppendDetailLine(sb2, "Content", content); }
-                    args.AllDetails[label] = sb2;
+                    label = $"[Textbox {state.TextBoxCounter}]";
+                    var details = new StringBuilder();
+                    details.AppendLine(label);
+                    if (altText != NoDescription) { AppendDetailLine(details, "Alt Text", altText); }
+                    if (!string.IsNullOrEmpty(dims)) { AppendDetailLine(details, "Dimensions", dims); }
+                    if (!string.IsNullOrEmpty(content)) { AppendDetailLine(details, "Content", content); }
+                    args.AllDetails[label] = details;
                     args.DetailKeysInOrder.Add(label);
 
                     state.TextBoxCounter++;
                 }
                 else
                 {
-                    label = $"{content}";
+                    label = content;
                 }
                 return label;
             }
@@ -770,7 +768,7 @@ namespace OOXML2Txt.Extractors
                                 var label = $"[B(ookmark){bmkNum}]";
 
                                 var sb = new StringBuilder();
-                                sb.AppendLine(label ?? "");
+                                sb.AppendLine(label);
                                 if (!string.IsNullOrEmpty(name))
                                 {
                                     AppendDetailLine(sb, "Name", name);
@@ -906,14 +904,10 @@ namespace OOXML2Txt.Extractors
                 para =>
                 {
                     var paraRunsWithFormatting = new List<Tuple<string, RunPropertiesEx>>();
-                    ProcessParagraphChildren((para as Paragraph).ChildElements.Cast<OpenXmlElement>(), paraRunsWithFormatting, (MainDocumentPart)mainPart, docxArgs, docxState);
+                    ProcessParagraphChildren(para.ChildElements, paraRunsWithFormatting, (MainDocumentPart)mainPart, docxArgs, docxState);
                     return paraRunsWithFormatting;
                 },
-                segments =>
-                {
-                    var segmentsBeforeCoalesc = segments.Select(s => Tuple.Create(s.Item1, s.Item2)).ToList();
-                    return CoalesceAndFormatSegments(segmentsBeforeCoalesc);
-                },
+                CoalesceAndFormatSegments,
                 para =>
                 {
                     var indents = GetEffectiveIndents((Paragraph)para, (MainDocumentPart)mainPart, docxState.InBibliographySection);
@@ -925,7 +919,7 @@ namespace OOXML2Txt.Extractors
                     ProcessTable((Table)nestedTable, (MainDocumentPart)mainPart, sb, docxArgs, docxState);
                     // Nested tables are rendered separately and shifted one space in from the
                     // enclosing cell.
-                    return IndentTextBlock(sb.ToString().TrimEnd(), new string(' ', 1));
+                    return IndentTextBlock(sb.ToString().TrimEnd(), " ");
                 });
         }
 
@@ -950,8 +944,8 @@ namespace OOXML2Txt.Extractors
             // recognised value gets no label.
             if (OOXML2Txt.ExtractAllElements && !args.IsInTable)
             {
-                SdtProperties sdtProperties = null;
-                if ((sdtProperties = sdtElement.GetFirstChild<SdtProperties>()) != null)
+                var sdtProperties = sdtElement.GetFirstChild<SdtProperties>();
+                if (sdtProperties != null)
                 {
                     var controlInfo = new List<string>();
                     var controlType = "Rich Text";

@@ -180,7 +180,7 @@ namespace OOXML2Txt.Extractors
             bool isListItem = TryGetListPrefix(para, mainPart, args, state, out string fullPrefix, out string subsequentIndent);
 
             var paraRunsWithFormatting = new List<Tuple<string, RunPropertiesEx>>();
-            ProcessParagraphChildren(para.ChildElements.Cast<OpenXmlElement>(), paraRunsWithFormatting, mainPart, args, state);
+            ProcessParagraphChildren(para.ChildElements, paraRunsWithFormatting, mainPart, args, state);
 
             string collectiveText = "";
             if (paraRunsWithFormatting.Any())
@@ -219,9 +219,9 @@ namespace OOXML2Txt.Extractors
                     string subsequentPrefix = textLines.Length > 1 ? new string(' ', subsequentIndentSpaces) : headerPrefix;
                     for (int j = 0; j < textLines.Length; j++)
                     {
-                        // An empty trim list removes trailing whitespace, including the carriage
-                        // return of a CRLF break.
-                        var cleanLine = textLines[j].TrimEnd(System.Array.Empty<char>());
+                        // Trailing whitespace is removed, including the carriage return of a CRLF
+                        // break.
+                        var cleanLine = textLines[j].TrimEnd();
 
                         foreach (var wrappedLine in TextUtils.WrapLinesWithPrefix(cleanLine, headerPrefix, subsequentPrefix))
                         {
@@ -303,8 +303,8 @@ namespace OOXML2Txt.Extractors
                 else if (child is TabChar) { segments.Add(Tuple.Create("\t", new RunPropertiesEx(child.GetType(), run.RunProperties))); }
                 else if (child is SymbolChar symbolChar)
                 {
-                    string font = (string)symbolChar.Font;
-                    string charHex = (string)symbolChar.Char;
+                    string font = symbolChar.Font?.Value;
+                    string charHex = symbolChar.Char?.Value;
                     if (!string.IsNullOrEmpty(font) && !string.IsNullOrEmpty(charHex))
                     {
                         segments.Add(Tuple.Create(MapSymbolCharacter(font, charHex), new RunPropertiesEx(child.GetType(), run.RunProperties)));
@@ -344,7 +344,7 @@ namespace OOXML2Txt.Extractors
                 {
                     // Found by linear search on every reference; text of a comment with no content
                     // is not shown.
-                    var comment = mainPart.WordprocessingCommentsPart.Comments.Elements<Comment>().FirstOrDefault(c => (string)c.Id == commentRef.Id.Value);
+                    var comment = mainPart.WordprocessingCommentsPart.Comments.Elements<Comment>().FirstOrDefault(c => c.Id?.Value == commentRef.Id.Value);
                     if (comment != null)
                     {
                         string commentText = ExtractBlockContent(comment.Elements(), mainPart, args, state);
@@ -382,8 +382,6 @@ namespace OOXML2Txt.Extractors
                 string styleId = para.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
                 indent = GetIndentationFromStyleHierarchy(styleId, mainPart?.StyleDefinitionsPart?.Styles);
             }
-
-            int TwipsPerSpace = DocxExtractor.TwipsPerSpace;
 
             // Handle different indentation types robustly. Use "Left" or "Start".
             var leftValue = indent?.Left;
@@ -598,7 +596,7 @@ namespace OOXML2Txt.Extractors
             else
             {
                 // Check for checkboxes first
-                if (processedLabel == "☐" || processedLabel == "☐" || processedLabel == "☒" || processedLabel == "☒")
+                if (processedLabel == "☐" || processedLabel == "☒")
                 {
                     // Checkbox symbols are kept as they are.
                 }
@@ -632,9 +630,9 @@ namespace OOXML2Txt.Extractors
                 case "upperletter":
                     return new string((char)('A' + (currentLevelIndex - 1) % 26), (currentLevelIndex - 1) / 26 + 1);
                 case "lowerroman":
-                    return ToRoman(currentLevelIndex).ToLower() ?? ""; ;
+                    return ToRoman(currentLevelIndex).ToLower();
                 case "upperroman":
-                    return ToRoman(currentLevelIndex) ?? "";
+                    return ToRoman(currentLevelIndex);
                 default:
                     return $"{currentLevelIndex}";
             }

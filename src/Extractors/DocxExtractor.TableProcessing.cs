@@ -22,7 +22,7 @@ namespace OOXML2Txt.Extractors
             {
                 ProcessTableCommon(table, mainPart, output, args.AllDetails, args.DetailKeysInOrder,
                     args.IsInTable,
-                    (cell, tbl, mp, al, st) => ExtractDocxTableCellText(cell, tbl, mp, al, st),
+                    ExtractDocxTableCellText,
                     args, state);
                 // A blank line separates the table from the content that follows.
                 output.AppendLine();
