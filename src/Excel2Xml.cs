@@ -109,7 +109,7 @@ namespace OOXML2Txt
             using (XmlNodeReader xmlReader = new XmlNodeReader(node))
             {
                 List<string> xlsRow = null;
-                string cellValue;
+                string cellType;
                 string data = string.Empty;
 
                 xmlReader.MoveToContent();
@@ -150,13 +150,13 @@ namespace OOXML2Txt
                                     continue;
                                 }
 
-                                string format;
+                                string style;
 
                                 try
                                 {
-                                    cellValue = xmlReader.GetAttribute("t");
+                                    cellType = xmlReader.GetAttribute("t");
 
-                                    format = xmlReader.GetAttribute("s");
+                                    style = xmlReader.GetAttribute("s");
 
                                     // This moves onto the first child, normally <v>.
                                     // ReadElementString then reads its text and advances the
@@ -180,7 +180,7 @@ namespace OOXML2Txt
                                     continue;
                                 }
 
-                                if (cellValue == "s")
+                                if (cellType == "s")
                                 {
                                     // look up in string table
                                     int index = int.Parse(data);
@@ -189,22 +189,22 @@ namespace OOXML2Txt
                                     // nothing here catches it.
                                     xlsRow.Add(stringTable[index]);
                                 }
-                                else if (format != null)
+                                else if (style != null)
                                 {
                                     // get format Id and then value from number format (in num fmt table)
-                                    int numFmt = int.Parse(format);
+                                    int styleIndex = int.Parse(style);
                                     // The style index "s" points into the cellXfs list. Indexes
                                     // past the end of the list fall back to the raw value.
-                                    if (numFmtTable.Count > numFmt)
+                                    if (numFmtTable.Count > styleIndex)
                                     {
-                                        int val = numFmtTable[numFmt];
+                                        int numFmtId = numFmtTable[styleIndex];
                                         // Built-in number format ids 14 to 22 are the date and
                                         // time formats. Any other id leaves the raw cell text
                                         // untouched.
-                                        if (val >= 14 && val <= 22)
+                                        if (numFmtId >= 14 && numFmtId <= 22)
                                         {
                                             // https://support.microsoft.com/en-us/office/date-systems-in-excel-e7fe7167-48a9-4b96-bb53-5612a800b487
-                                            xlsRow.Add(GetDateFromJulianInteger(data).ToString(GetDateFormat(val)));
+                                            xlsRow.Add(GetDateFromJulianInteger(data).ToString(GetDateFormat(numFmtId)));
                                         }
                                         else
                                         {
@@ -347,7 +347,7 @@ namespace OOXML2Txt
                 // The fractional part of the serial is the time of day, rounded to the nearest
                 // second. For example, 45000.75 gives 0.75 * 24 = 18 hours and 0 minutes.
                 long totalSeconds = (long)Math.Round(fJulianNumber * 86400);
-                int DaynHours = (int)(totalSeconds / 86400);
+                int days = (int)(totalSeconds / 86400);
                 int hours = (int)(totalSeconds % 86400 / 3600);
                 int minutes = (int)(totalSeconds % 3600 / 60);
                 int seconds = (int)(totalSeconds % 60);
@@ -359,7 +359,7 @@ namespace OOXML2Txt
                 // Serial 60 is the nonexistent 29 February 1900 that spreadsheet date systems
                 // count. It is returned as that date, but DateTime rejects it, so the catch below
                 // yields DateTime.MinValue.
-                if (DaynHours == 60)
+                if (days == 60)
                 {
                     day = 29;
                     month = 2;
@@ -369,16 +369,16 @@ namespace OOXML2Txt
                 {
                     // Serials below 60 come before the phantom leap day and are shifted up by one.
                     // For example, serial 1 becomes 2, which the formula maps to 1 January 1900.
-                    if (DaynHours < 60)
+                    if (days < 60)
                     {
-                        DaynHours = DaynHours + 1;
+                        days = days + 1;
                     }
 
                     // Serial day numbers are turned into a civil date with the integer Julian Day
                     // Number algorithm; 2415019 is the offset that maps serial 1 to 1900-01-01,
                     // and 68569 belongs to the algorithm itself. Integer division truncates, and
                     // every step depends on that.
-                    int f = DaynHours + 68569 + 2415019;
+                    int f = days + 68569 + 2415019;
                     int e = 4 * f / 146097;
 
                     f = f - (((146097 * e) + 3) / 4);

@@ -316,9 +316,9 @@ namespace OOXML2Txt
                         else
                         {
                             var pptxExtractor = new Extractors.PptxExtractor();
-                            using (var ppt1 = OpenXmlFileHelper.TryOpen<DocumentFormat.OpenXml.Packaging.PresentationDocument>(_file))
+                            using (var presentation = OpenXmlFileHelper.TryOpen<DocumentFormat.OpenXml.Packaging.PresentationDocument>(_file))
                             {
-                                retString = pptxExtractor.ExtractAllText(ppt1);
+                                retString = pptxExtractor.ExtractAllText(presentation);
                             }
 
                         }
@@ -865,14 +865,14 @@ namespace OOXML2Txt
 
             // if we reach this point, the non-zero portions of both numbers were identical,
             // so the one with more leading zeroes sorts first
-            int sig1 = totalLength1 - nzLength1;
-            int sig2 = totalLength2 - nzLength2;
+            int leadingZeros1 = totalLength1 - nzLength1;
+            int leadingZeros2 = totalLength2 - nzLength2;
 
-            if (sig1 == sig2)
+            if (leadingZeros1 == leadingZeros2)
             {
                 return 0;
             }
-            else if (sig1 > sig2)
+            else if (leadingZeros1 > leadingZeros2)
             {
                 return -1;
             }

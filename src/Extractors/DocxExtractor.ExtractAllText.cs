@@ -243,7 +243,7 @@ namespace OOXML2Txt.Extractors
 
                 if (bodyElements[i] is Paragraph p) { ProcessParagraph(p, mainPart, output, args, state); }
                 else if (bodyElements[i] is Table t) { ProcessTable(t, mainPart, output, args, state); }
-                else if (bodyElements[i] is SdtBlock sdt) { foreach (var p_in_sdt in sdt.Descendants<Paragraph>()) { ProcessParagraph(p_in_sdt, mainPart, output, args, state); } }
+                else if (bodyElements[i] is SdtBlock sdt) { foreach (var sdtParagraph in sdt.Descendants<Paragraph>()) { ProcessParagraph(sdtParagraph, mainPart, output, args, state); } }
                 i++;
             }
 

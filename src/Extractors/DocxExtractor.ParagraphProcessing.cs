@@ -284,13 +284,13 @@ namespace OOXML2Txt.Extractors
                 if (child is Text text)
                 {
                     var textValue = text.Text;
-                    var ascii = run.RunProperties?.RunFonts?.Ascii?.Value ?? run.RunProperties?.RunFonts?.HighAnsi?.Value;
+                    var asciiFont = run.RunProperties?.RunFonts?.Ascii?.Value ?? run.RunProperties?.RunFonts?.HighAnsi?.Value;
                     // Symbol-font text is remapped through its code point in four hex digits, so
                     // for 'A' (65) the key is "0041".
-                    if (ascii == "Symbol" && textValue.Length == 1)
+                    if (asciiFont == "Symbol" && textValue.Length == 1)
                     {
                         string hexValue = ((int)textValue[0]).ToString("X4");
-                        textValue = MapSymbolCharacter(ascii, hexValue);
+                        textValue = MapSymbolCharacter(asciiFont, hexValue);
                     }
                     // Non-short-circuit OR: whitespace-only text is kept only when xml:space is
                     // preserve.
@@ -386,18 +386,18 @@ namespace OOXML2Txt.Extractors
             // Handle different indentation types robustly. Use "Left" or "Start".
             var leftValue = indent?.Left;
             if (leftValue == null) { leftValue = indent?.Start; }
-            int TwipsLeftIndent = GetTwips(leftValue);
+            int leftIndentTwips = GetTwips(leftValue);
             int hanging = GetTwips(indent?.Hanging);
             int firstLine = GetTwips(indent?.FirstLine);
 
             // First line = left + firstLine - hanging. For example 1440 + 0 - 360 = 1080 twips, or
             // 7 spaces after integer division by 144.
-            int TwipsFirstLine = TwipsLeftIndent + firstLine - hanging;
-            int TwipsSubsequent = TwipsLeftIndent;
+            int firstLineTwips = leftIndentTwips + firstLine - hanging;
+            int subsequentTwips = leftIndentTwips;
 
             // Convert Twips to spaces.
-            int firstLineIndentSpaces = Math.Max(0, TwipsFirstLine / TwipsPerSpace);
-            int subsequentIndentSpaces = Math.Max(0, TwipsSubsequent / TwipsPerSpace);
+            int firstLineIndentSpaces = Math.Max(0, firstLineTwips / TwipsPerSpace);
+            int subsequentIndentSpaces = Math.Max(0, subsequentTwips / TwipsPerSpace);
 
             return new Tuple<int, int>(firstLineIndentSpaces, subsequentIndentSpaces);
         }
@@ -428,15 +428,15 @@ namespace OOXML2Txt.Extractors
             string label = GenerateListLabel(levelText, format, numberingId, levelId, args);
             // Numbered labels pad to 4 characters so text lines up: "1." becomes "1.  ", and a
             // longer label such as "iii." keeps one space. Bullets get a single trailing space.
-            string label_ = format.ToLower() == "bullet" ? label + " " : (label + " ").PadRight(ListLabelPadding);
+            string paddedLabel = format.ToLower() == "bullet" ? label + " " : (label + " ").PadRight(ListLabelPadding);
             if (string.IsNullOrEmpty(label))
             {
-                label_ = "";
+                paddedLabel = "";
             }
-            fullPrefix = nestingIndent + label_;
+            fullPrefix = nestingIndent + paddedLabel;
             // Continuation lines align with the text after the label: for nesting "    " and label
             // "1.  " the indent is 8 spaces.
-            subsequentIndent = nestingIndent + new string(' ', label_.Length);
+            subsequentIndent = nestingIndent + new string(' ', paddedLabel.Length);
             state.LastListSubsequentIndent = subsequentIndent;
 
             return true;
